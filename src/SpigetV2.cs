@@ -77,6 +77,14 @@ namespace StorePlugin.Stores
         [JsonProperty("uuid")] public string UUID { get; set; } = string.Empty;
     }
 
+    public class SpigetCategory : IStoreCategory
+    {
+        [JsonProperty("id")] public string Id { get; set; } = string.Empty;
+        [JsonProperty("name")] public string Name { get; set; } = string.Empty;
+        [JsonProperty("description")] public string Description { get; set; } = string.Empty;
+        [JsonIgnore] public string IconName { get; set; } = string.Empty;
+    }
+
     internal class SpigetEntry : IStoreEntry
     {
         [JsonIgnore]
@@ -144,7 +152,7 @@ namespace StorePlugin.Stores
         public override string BrandColor2 => "#000";
         public override string BrandColor3 => "#fff";
 
-        public static readonly string ServerBaseURI = "https://api.spiget.org/v2/";
+        public static readonly string ServerBaseURI = Environment.GetEnvironmentVariable("SPIGET_API_URL") ?? "https://api.spiget.org/v2/";
         public static readonly string ResourceBaseURI = "https://spigotmc.org/";
 
         private readonly InMemoryCache<string, SpigetEntry> EntryCache = new InMemoryCache<string, SpigetEntry>(new TimeSpan(hours: 0, minutes: 15, seconds: 0));
@@ -307,6 +315,7 @@ namespace StorePlugin.Stores
                 return null;
 
             var entry = new SpigetEntry(resource);
+            EntryCache.Set(id, entry);
             PopulateInstallInfo(entry);
             return entry;
         }

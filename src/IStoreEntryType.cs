@@ -1,0 +1,6 @@
+namespace StorePlugin
+{
+    public interface IStoreEntryType
+    {
+    }
+}
