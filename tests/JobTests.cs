@@ -39,7 +39,8 @@ namespace StorePlugin.Tests
         {
             var store = await server.Store();
             Assert.Equal(new[] { "1001", "1005" }, Ids(await store.Search(null!, "CHAT")));
-            Assert.Empty((await store.Search(null!, " ")).Records);
+            var empty = await store.Search(null!, " ");
+            Assert.Equal((0, 0), (empty.TotalCount, empty.PageSize));
         }
 
         [Fact]
@@ -63,11 +64,13 @@ namespace StorePlugin.Tests
         }
 
         [Fact]
-        public async Task Updates_ListNewerVersion_AndUpdateInstallsIt()
+        public async Task Updates_ListNewerVersion_AfterTheCachedEntryExpires_AndUpdateInstallsIt()
         {
             var store = await server.Store();
             await Ended(store.InstallEntry("1006"));
             File.WriteAllText(DataFile, File.ReadAllText(DataFile).Replace("\"uuid\": \"3.0.0\"", "\"uuid\": \"3.1.0\""));
+
+            Assert.Empty((await store.GetUpdates()).Records);
 
             store = await server.Store();
             Assert.Equal(new[] { "1006" }, Ids(await store.GetUpdates()));
