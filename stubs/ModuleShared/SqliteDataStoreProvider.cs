@@ -44,8 +44,9 @@ namespace ModuleShared
         {
             var items = rows.ToList();
             foreach (var (value, text) in TextBlobs(typeof(T)))
-                foreach (var item in items.Where(i => !string.IsNullOrEmpty(text.GetValue(i) as string)))
-                    value.SetValue(item, JsonSerializer.Deserialize((string)text.GetValue(item)!, value.PropertyType));
+                foreach (var item in items)
+                    if (text.GetValue(item) is string { Length: > 0 } json)
+                        value.SetValue(item, JsonSerializer.Deserialize(json, value.PropertyType));
             return items;
         }
 
