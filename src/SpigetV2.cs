@@ -118,7 +118,7 @@ namespace StorePlugin.Stores
         public string[] ScreenshotUrls { get; set; } = System.Array.Empty<string>();
         public int? RatingStars { get; set; } = null;
         public int? RatingCount => res.Likes;
-        public int SizeKB => (int)Math.Ceiling(res.File.Size);
+        public int SizeKB => (int)Math.Ceiling(res.File.SizeUnit == "MB" ? res.File.Size * 1024 : res.File.Size);
         public bool IsInstalled { get; set; }
         public string InstalledVersion { get; set; } = string.Empty;
         public DateTime? InstalledDate { get; set; } = null;
@@ -254,7 +254,7 @@ namespace StorePlugin.Stores
         {
 
             if (categoryId == InstalledMetaCategory)
-                return await GetInstalledEntries(0, 50);
+                return await GetInstalledEntries(page, pageSize);
 
             var uri = categoryId == PopularMetaCategory
                 ? $"{ServerBaseURI}resources?page={page}&size={pageSize}&sort=-downloads"
@@ -375,7 +375,9 @@ namespace StorePlugin.Stores
                     {
                         BeforeInstallEntry?.Invoke(this, new(spigetEntry));
 
-                        await InstallPlugin(spigetEntry, task);
+                        var result = await InstallPlugin(spigetEntry, task);
+                        if (!result.Status)
+                            throw new InvalidOperationException(result.Reason);
 
                         AfterInstallEntry?.Invoke(this, new(spigetEntry));
                         task.End(ModuleShared.TaskState.Completed, "");
@@ -406,7 +408,15 @@ namespace StorePlugin.Stores
             if (!await Utilities.DownloadFileWithProgressAsync(entry.DownloadUrl, temp, task, false, "CaldaNix/AMP_DLM"))
                 return ActionResult.FailureReason($"Failed to download {entry.Name}");
 
-            BeforeInstallEntry?.Invoke(entry, new(entry));
+            if (entry.IsInstalled)
+            {
+                var uninstallResult = await DeleteEntry(entry.Id);
+                if (!uninstallResult.Status)
+                {
+                    File.Delete(temp);
+                    return uninstallResult;
+                }
+            }
 
             // Preventative measure against anti-virus locking up the downloaded file.
             if (OperatingSystem.IsWindows())
@@ -427,6 +437,7 @@ namespace StorePlugin.Stores
                 }
                 catch (Exception ex)
                 {
+                    File.Delete(temp);
                     task?.End(TaskState.Failed, $"Failed to extract {entry.Name}: {ex.Message}");
                     return ActionResult.FailureReason($"Failed to extract {entry.Name}: {ex.Message}");
                 }
@@ -437,6 +448,7 @@ namespace StorePlugin.Stores
                 var destPath = Path.Combine(App.BaseDirectory, PluginsDir, fname);
                 if (!IsPathInside(Path.Combine(App.BaseDirectory, PluginsDir), destPath))
                 {
+                    File.Delete(temp);
                     task?.End(TaskState.Failed, $"Failed to install entry {entry.Name} - file {fname} is not in the plugins directory.");
                     return ActionResult.FailureReason($"File {fname} is not in the plugins directory.");
                 }
@@ -448,6 +460,7 @@ namespace StorePlugin.Stores
             }
             else
             {
+                File.Delete(temp);
                 task?.End(TaskState.Failed, $"Failed to install entry {entry.Name} - file extension ({ext}) is not a supported type.");
                 return ActionResult.FailureReason($"Unsupported file type for {entry.Name}: {ext}");
             }
@@ -465,7 +478,6 @@ namespace StorePlugin.Stores
 
             File.Delete(temp);
 
-            AfterInstallEntry?.Invoke(entry, new(entry));
             return ActionResult.Success;
         }
 
@@ -546,8 +558,6 @@ namespace StorePlugin.Stores
             var uninstallResult = await DeleteEntry(id);
             if (!uninstallResult.Status)
                 return RunningTask.FailureReason($"Failed to uninstall {id}: {uninstallResult.Reason}");
-
-            AfterInstallEntry?.Invoke(this, new(entry));
 
             return await InstallEntry(id);
         }

@@ -61,6 +61,11 @@ namespace StorePlugin.Tests
             Assert.Equal(TaskState.Completed, (await Ended(store.InstallEntry("1003"))).State);
             Assert.True(server.Has("plugins", "ChatGuard.1001.jar") && server.Has("plugins", "PartyGames.jar") && server.Has("plugins", "PartyGamesAddon.jar"));
             Assert.Equal("1.4.0", (await store.GetEntry("1001")).InstalledVersion);
+
+            await store.SetEntryDisabled("1001", true);
+            Assert.Equal(TaskState.Completed, (await Ended(store.InstallEntry("1001"))).State);
+            Assert.Equal(new[] { "1001", "1003" }, Ids(await store.GetInstalledEntries()));
+            Assert.False(server.Has("plugins.disabled", "ChatGuard.1001.jar"));
         }
 
         [Fact]

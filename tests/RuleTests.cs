@@ -43,8 +43,7 @@ namespace StorePlugin.Tests
         {
             var store = await server.Store();
             var task = await Ended(store.InstallEntry("1004"));
-            Assert.Equal(TaskState.Failed, task.State);
-            Assert.Contains("127.0.0.1:9/MapLink.jar", task.Message);
+            Assert.Equal((TaskState.Failed, "Failed to install MapLink: Failed to download MapLink"), (task.State, task.Message));
             Assert.False((await store.GetEntry("1004")).IsInstalled);
         }
 

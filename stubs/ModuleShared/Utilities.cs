@@ -35,9 +35,8 @@ namespace ModuleShared
                 }
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                task.End(TaskState.Failed, $"Failed to download {url}: {ex.Message}");
                 return false;
             }
         }
