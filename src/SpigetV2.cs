@@ -422,7 +422,7 @@ namespace StorePlugin.Stores
             if (OperatingSystem.IsWindows())
                 File.SetAttributes(temp, FileAttributes.Temporary);
 
-            var InstalledFiles = new List<string>();
+            var installedFiles = new List<string>();
 
             if (ext.Equals(".zip", StringComparison.OrdinalIgnoreCase))
             {
@@ -433,7 +433,7 @@ namespace StorePlugin.Stores
                 {
                     var extracted = new List<string>();
                     await Utilities.ExtractZipArchiveAsync(temp, extractPath, null, null, null, true, false, null, extracted);
-                    InstalledFiles.AddRange(extracted);
+                    installedFiles.AddRange(extracted);
                 }
                 catch (Exception ex)
                 {
@@ -453,7 +453,7 @@ namespace StorePlugin.Stores
                     return ActionResult.FailureReason($"File {fname} is not in the plugins directory.");
                 }
                 File.Move(temp, destPath, overwrite: true);
-                InstalledFiles.Add(fname);
+                installedFiles.Add(fname);
 
                 if (OperatingSystem.IsWindows())
                     File.SetAttributes(destPath, FileAttributes.Normal);
@@ -471,7 +471,7 @@ namespace StorePlugin.Stores
                 StoreName = nameof(SpigetStore),
                 InstalledOn = DateTime.UtcNow,
                 InstalledVersion = entry.Version,
-                EntryInstalledFiles = InstalledFiles
+                EntryInstalledFiles = installedFiles
             };
 
             datastore.Add(installItem);
