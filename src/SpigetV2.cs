@@ -380,11 +380,11 @@ namespace StorePlugin.Stores
                             throw new InvalidOperationException(result.Reason);
 
                         AfterInstallEntry?.Invoke(this, new(spigetEntry));
-                        task.End(ModuleShared.TaskState.Completed, "");
+                        task.End(TaskState.Completed, "");
                     }
                     catch (Exception ex)
                     {
-                        task.End(ModuleShared.TaskState.Failed, $"Failed to install {spigetEntry.Name}: {ex.Message}");
+                        task.End(TaskState.Failed, $"Failed to install {spigetEntry.Name}: {ex.Message}");
                     }
                 });
         }
