@@ -347,8 +347,7 @@ namespace StorePlugin.Stores
             }
 
             return PagedStoreRecords.From(
-                result.ToList()
-                      .OrderByDescending(e => e.UpdateAvailable)
+                result.OrderByDescending(e => e.UpdateAvailable)
                       .ThenBy(e => e.Name),
                 pageSize,
                 page);
